@@ -1,0 +1,11 @@
+namespace rdPlugin.My
+{
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("MyTemplate", "10.0.0.0")]
+    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+    class MyApplication : global::Microsoft.VisualBasic.ApplicationServices.ApplicationBase
+    {
+        public MyApplication()
+        {
+        }
+    }
+}
