@@ -80,14 +80,12 @@ namespace rdPlugin
 
         public bool BookmarkExists(ref string sFilePath)
         {
-            bool functionReturnValue = false;
-            return functionReturnValue;
+            return false;
         }
 
         public XmlDocument BookmarkLoad(ref string sFilePath)
         {
-            XmlDocument functionReturnValue = null;
-            return functionReturnValue;
+            return null;
         }
 
         public void BookmarkSaveAs(ref XmlDocument xDoc, ref string sFilePath, ref string userName)
@@ -100,14 +98,12 @@ namespace rdPlugin
 
         public bool IsUsingDb()
         {
-            bool functionReturnValue = false;
-            return functionReturnValue;
+            return false;
         }
 
         public XmlDocument BookmarkLoadAs(string userName)
         {
-            XmlDocument functionReturnValue = null;
-            return functionReturnValue;
+            return null;
         }
         #endregion // Not Implemented
     }
