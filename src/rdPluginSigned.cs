@@ -246,17 +246,15 @@ namespace rdPlugin
         private static void CopyFields(Type sourceType, object source, Type targetType, object target, bool bIncludeBridge)
         {
             FieldInfo[] sourceFields = sourceType.GetFields(bindingAttr);
-            FieldInfo sourceField;
             object sourceValue;
             FieldInfo targetField;
             object targetValue;
 
             // Fields are matched by name only, so a field missing from the target is skipped and a
             // field of the same name but a different type makes SetValue throw.
-            foreach (FieldInfo fld in sourceFields)
+            foreach (FieldInfo sourceField in sourceFields)
             // We won't copy fields that don't exist in the target dll.
             {
-                sourceField = fld;
                 targetField = targetType.GetField(sourceField.Name, bindingAttr);
                 if ((targetField == null))
                 {
@@ -297,13 +295,12 @@ namespace rdPlugin
             // Invoke.
             object[] parameters =new object[]{ null};
             MethodInfo mySetter;
-            PropertyInfo prop, srcProp;
+            PropertyInfo prop;
 
             // Only properties with a setter are copied, public or private; SettingsDefinition has
             // only a getter and is therefore never copied.
-            foreach (PropertyInfo prop_loopVariable in sourceType.GetProperties(bindingAttr))
+            foreach (PropertyInfo srcProp in sourceType.GetProperties(bindingAttr))
             {
-                srcProp = prop_loopVariable;
                 prop = targetType.GetProperty(srcProp.Name, bindingAttr);
                 if (prop == null)
                 {
