@@ -203,8 +203,8 @@ namespace rdPlugin
 
     public class rdPluginSignedHelper
     {
-        private static BindingFlags bindingAttr = (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        private static Assembly ThisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+        private static BindingFlags bindingAttr = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        private static Assembly ThisAssembly = Assembly.GetExecutingAssembly();
 
         /// <summary>
         /// The parameterless constructor is used, so no HttpContext is read here; Session, Request
@@ -227,7 +227,7 @@ namespace rdPlugin
 
         private static bool TypeIsFromThisAssembly(Type objType)
         {
-            return (ThisAssembly.Equals(objType.Assembly));
+            return ThisAssembly.Equals(objType.Assembly);
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace rdPlugin
             // We won't copy fields that don't exist in the target dll.
             {
                 targetField = targetType.GetField(sourceField.Name, bindingAttr);
-                if ((targetField == null))
+                if (targetField == null)
                 {
                     // Don't try to copy because it couldn't have changed; old dll.
                     continue;
@@ -270,7 +270,7 @@ namespace rdPlugin
                 {
                     // When copying back to the host, the host's own interface object is left as it
                     // was rather than being overwritten with a bridge.
-                    if (!(bIncludeBridge))
+                    if (!bIncludeBridge)
                     {
                         continue;
                     }
